@@ -68,3 +68,9 @@ internal static class Processes {
         while (!done() && DateTime.UtcNow < until) Thread.Sleep(200);
     }
 }
+
+// One reader serves every test of a class.
+public sealed class ReaderFixture : IDisposable {
+    public Process Reader { get; } = Processes.StartReader();
+    public void Dispose() => Processes.Stop(Reader);
+}

@@ -4,44 +4,31 @@ using System.Net.Http;
 using System.Net.Sockets;
 using Xunit;
 
-public class ServerTests {
+public class EndpointTests : IClassFixture<ReaderFixture> {
     [Fact]
     public void HealthAnswersOk() {
-        var reader = Processes.StartReader();
-        try {
-            Assert.Equal((200, """{"ok":true}"""), Processes.Get("/health"));
-        } finally {
-            Processes.Stop(reader);
-        }
+        Assert.Equal((200, """{"ok":true}"""), Processes.Get("/health"));
     }
 
     [Fact]
     public void OptionsGetsCorsAndUnknownPathsGet404() {
-        var reader = Processes.StartReader();
-        try {
-            using var response = Processes.Http.Send(new HttpRequestMessage(HttpMethod.Options, Processes.BaseUrl + "/anything"));
-            Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
-            Assert.Equal("*", Assert.Single(response.Headers.GetValues("Access-Control-Allow-Origin")));
+        using var response = Processes.Http.Send(new HttpRequestMessage(HttpMethod.Options, Processes.BaseUrl + "/anything"));
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        Assert.Equal("*", Assert.Single(response.Headers.GetValues("Access-Control-Allow-Origin")));
 
-            // Paths match exactly, so a trailing slash is unknown too.
-            foreach (var path in new[] { "/nope", "/snapshot/" })
-                Assert.Equal((404, """{"ok":false,"error":"not found"}"""), Processes.Get(path));
-        } finally {
-            Processes.Stop(reader);
-        }
+        // Paths match exactly, so a trailing slash is unknown too.
+        foreach (var path in new[] { "/nope", "/snapshot/" })
+            Assert.Equal((404, """{"ok":false,"error":"not found"}"""), Processes.Get(path));
     }
 
     [Fact]
     public void SnapshotWithoutGameSaysNotRunning() {
-        var reader = Processes.StartReader();
-        try {
-            var snapshot = Processes.Snapshot(s => s.GetProperty("error").GetString() != "Starting up...");
-            Assert.Equal("""{"ok":false,"error":"STS2 not running"}""", snapshot.GetRawText());
-        } finally {
-            Processes.Stop(reader);
-        }
+        var snapshot = Processes.Snapshot(s => s.GetProperty("error").GetString() != "Starting up...");
+        Assert.Equal("""{"ok":false,"error":"STS2 not running"}""", snapshot.GetRawText());
     }
+}
 
+public class LifetimeTests {
     [Fact]
     public void TakenPortFailsWithExitCode1() {
         var taken = new TcpListener(IPAddress.Loopback, 48722);

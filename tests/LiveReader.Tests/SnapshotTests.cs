@@ -4,12 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using Xunit;
 
-// One reader serves every test here; each test starts its own stand-in for the game.
-public sealed class ReaderFixture : IDisposable {
-    public Process Reader { get; } = Processes.StartReader();
-    public void Dispose() => Processes.Stop(Reader);
-}
-
+// Each test starts its own stand-in for the game.
 public class SnapshotTests : IClassFixture<ReaderFixture> {
     // Starts the stand-in and returns the first snapshot read from it.
     private static JsonElement SnapshotOfGame(params string[] args) {
