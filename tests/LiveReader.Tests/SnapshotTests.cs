@@ -6,11 +6,13 @@ using Xunit;
 
 // Each test starts its own stand-in for the game.
 public class SnapshotTests : IClassFixture<ReaderFixture> {
-    // Starts the stand-in and returns the first snapshot read from it.
+    // Starts the stand-in and returns the first snapshot read from it, which must carry its pid.
     private static JsonElement SnapshotOfGame(params string[] args) {
         var standIn = Processes.StartStandIn(args);
         try {
-            return Processes.SnapshotOf(standIn);
+            var snapshot = Processes.SnapshotOf(standIn);
+            Assert.Equal(standIn.Id, snapshot.GetProperty("pid").GetInt32());
+            return snapshot;
         } finally {
             Processes.Stop(standIn);
         }
@@ -21,19 +23,13 @@ public class SnapshotTests : IClassFixture<ReaderFixture> {
 
     [Fact]
     public void ReadsCharacterDeckAndRelics() {
-        var standIn = Processes.StartStandIn("CHARACTER.SILENT", "CARD.STRIKE,CARD.DEFEND,CARD.STRIKE,CARD.NEUTRALIZE", "RELIC.RING,RELIC.BAG");
-        try {
-            var snapshot = Processes.SnapshotOf(standIn);
-            Assert.True(snapshot.GetProperty("ok").GetBoolean());
-            Assert.Equal(standIn.Id, snapshot.GetProperty("pid").GetInt32());
-            Assert.Equal("silent", snapshot.GetProperty("character").GetString());
-            Assert.Equal(new[] { "CARD.STRIKE", "CARD.DEFEND", "CARD.STRIKE", "CARD.NEUTRALIZE" }, Strings(snapshot, "cards"));
-            Assert.Equal(4, snapshot.GetProperty("deckSize").GetInt32());
-            Assert.Equal(new[] { "RELIC.RING", "RELIC.BAG" }, Strings(snapshot, "relics"));
-            Assert.Equal(2, snapshot.GetProperty("relicCount").GetInt32());
-        } finally {
-            Processes.Stop(standIn);
-        }
+        var snapshot = SnapshotOfGame("CHARACTER.SILENT", "CARD.STRIKE,CARD.DEFEND,CARD.STRIKE,CARD.NEUTRALIZE", "RELIC.RING,RELIC.BAG");
+        Assert.True(snapshot.GetProperty("ok").GetBoolean());
+        Assert.Equal("silent", snapshot.GetProperty("character").GetString());
+        Assert.Equal(new[] { "CARD.STRIKE", "CARD.DEFEND", "CARD.STRIKE", "CARD.NEUTRALIZE" }, Strings(snapshot, "cards"));
+        Assert.Equal(4, snapshot.GetProperty("deckSize").GetInt32());
+        Assert.Equal(new[] { "RELIC.RING", "RELIC.BAG" }, Strings(snapshot, "relics"));
+        Assert.Equal(2, snapshot.GetProperty("relicCount").GetInt32());
     }
 
     [Fact]
