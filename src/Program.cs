@@ -113,7 +113,12 @@ internal static class Program {
                     // loaded, and the outer catch reports that.
                     dt = DataTarget.AttachToProcess(pid, suspend: false);
                     var clrInfo = dt.ClrVersions[0];
-                    var runtime = clrInfo.CreateRuntime();
+                    // Disposing the runtime unloads the debugging library, and each reload leaves pipes
+                    // open; one more load of its file keeps it in memory between cycles.
+                    foreach (var lib in clrInfo.DebuggingLibraries) {
+                        if (System.IO.File.Exists(lib.FileName)) System.Runtime.InteropServices.NativeLibrary.TryLoad(lib.FileName, out _);
+                    }
+                    using var runtime = clrInfo.CreateRuntime();
                     var heap = runtime.Heap;
                     // Retry up to 5 times (~0.75s) in case of a transient heap walk failure
                     for (int attempt = 0; attempt < 5; attempt++) {
@@ -182,8 +187,12 @@ internal static class Program {
         // sized correctly.
         var buffer = Encoding.UTF8.GetBytes(json);
         response.ContentLength64 = buffer.Length;
-        response.OutputStream.Write(buffer, 0, buffer.Length);
-        response.Close();
+        // Closing in finally releases the response even when the client has gone and the write throws.
+        try {
+            response.OutputStream.Write(buffer, 0, buffer.Length);
+        } finally {
+            response.Close();
+        }
     }
 
     // One-pass heap index: RunManager, NOverlayStack, and NMerchantCard addresses,
@@ -663,7 +672,8 @@ internal static class Program {
             game.Dispose();
 
             using var dt = DataTarget.AttachToProcess(pid, suspend: false);
-            var heap = dt.ClrVersions[0].CreateRuntime().Heap;
+            using var runtime = dt.ClrVersions[0].CreateRuntime();
+            var heap = runtime.Heap;
 
             foreach (var obj in heap.EnumerateObjects()) {
                 var type = heap.GetObjectType((ulong)obj);
@@ -686,7 +696,7 @@ internal static class Program {
                 } catch { }
             }
         } catch { }
-        // The using scope of dt is the try block, so the target is already disposed when these
+        // The using scope of dt and runtime is the try block, so both are already disposed when these
         // collections run; they run on the error path too.
         GC.Collect(2, GCCollectionMode.Aggressive, blocking: true, compacting: true);
         GC.WaitForPendingFinalizers();
