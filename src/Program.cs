@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
-using System.Security;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -78,7 +78,7 @@ internal static class Program {
             try {
                 // Find game process by enumerating (no exe read → avoids access violations)
                 Process? game = null;
-                var allProcs = System.Diagnostics.Process.GetProcesses();
+                var allProcs = Process.GetProcesses();
                 try {
                     foreach (var p in allProcs) {
                         // The first process whose name contains "Slay" in any case is kept.
@@ -116,7 +116,7 @@ internal static class Program {
                     // Disposing the runtime unloads the debugging library, and each reload leaves pipes
                     // open; one more load of its file keeps it in memory between cycles.
                     foreach (var lib in clrInfo.DebuggingLibraries) {
-                        if (System.IO.File.Exists(lib.FileName)) System.Runtime.InteropServices.NativeLibrary.TryLoad(lib.FileName, out _);
+                        if (File.Exists(lib.FileName)) NativeLibrary.TryLoad(lib.FileName, out _);
                     }
                     using var runtime = clrInfo.CreateRuntime();
                     var heap = runtime.Heap;
@@ -209,16 +209,16 @@ internal static class Program {
     private static HeapIndex BuildHeapIndex(ClrHeap heap) {
         var idx = new HeapIndex();
         foreach (var obj in heap.EnumerateObjects()) {
-            var typeName = heap.GetObjectType((ulong)obj)?.Name;
+            var typeName = heap.GetObjectType(obj)?.Name;
             if (typeName is null) continue;
             // Matching is by substring in heap order. Once 64 RunManager matches are held, further
             // RunManager-named types fall through to the other checks.
             if (typeName.Contains("RunManager", StringComparison.OrdinalIgnoreCase) && idx.RunManagers.Count < 64)
-                idx.RunManagers.Add((ulong)obj);
+                idx.RunManagers.Add(obj);
             else if (typeName.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
-                idx.OverlayStacks.Add((ulong)obj);
+                idx.OverlayStacks.Add(obj);
             else if (typeName.Contains("NMerchantCard", StringComparison.OrdinalIgnoreCase) && idx.MerchantCardNodes.Count < 64)
-                idx.MerchantCardNodes.Add((ulong)obj);
+                idx.MerchantCardNodes.Add(obj);
         }
         return idx;
     }
@@ -297,7 +297,7 @@ internal static class Program {
                         deckSize = cards.Count,
                         relicCount = relics.Count,
                         rewardCardCount = 0,
-                        screen = merchantCards.Count >= 3 ? "merchant" : (string?)null,
+                        screen = merchantCards.Count >= 3 ? "merchant" : null,
                         cards = cards,
                         relics = relics,
                         rewardCards = new List<string>(),
@@ -408,9 +408,9 @@ internal static class Program {
     private static List<ulong> FindAll(ClrHeap heap, string name, int maxResults = 32) {
         var results = new List<ulong>();
         foreach (var obj in heap.EnumerateObjects()) {
-            var n = heap.GetObjectType((ulong)obj)?.Name;
+            var n = heap.GetObjectType(obj)?.Name;
             if (n != null && n.Contains(name, StringComparison.OrdinalIgnoreCase)) {
-                results.Add((ulong)obj);
+                results.Add(obj);
                 if (results.Count >= maxResults) break;
             }
         }
@@ -662,7 +662,7 @@ internal static class Program {
         var results = new List<string>();
         try {
             Process? game = null;
-            foreach (var proc in System.Diagnostics.Process.GetProcesses()) {
+            foreach (var proc in Process.GetProcesses()) {
                 if (game == null && proc.ProcessName.Contains("Slay", StringComparison.OrdinalIgnoreCase))
                     game = proc;
                 else proc.Dispose();
@@ -676,7 +676,7 @@ internal static class Program {
             var heap = runtime.Heap;
 
             foreach (var obj in heap.EnumerateObjects()) {
-                var type = heap.GetObjectType((ulong)obj);
+                var type = heap.GetObjectType(obj);
                 string tn = type?.Name ?? "";
                 if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
                     continue;
@@ -685,7 +685,7 @@ internal static class Program {
                     f.IsObjectReference);
                 if (field == null) continue;
                 try {
-                    var overlaysObj = field.ReadObject((ulong)obj);
+                    var overlaysObj = field.ReadObject(obj);
                     if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
                     var items = new List<ulong>();
                     if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
@@ -706,7 +706,7 @@ internal static class Program {
     // Detects actual reward card screens (NCardRewardSelectionScreen / NRewardsScreen).
     private static bool IsRewardScreenActive(ClrHeap heap) {
         foreach (var obj in heap.EnumerateObjects()) {
-            var type = heap.GetObjectType((ulong)obj);
+            var type = heap.GetObjectType(obj);
             string tn = type?.Name ?? "";
             if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
                 continue;
@@ -715,7 +715,7 @@ internal static class Program {
                 f.IsObjectReference);
             if (field == null) continue;
             try {
-                var overlaysObj = field.ReadObject((ulong)obj);
+                var overlaysObj = field.ReadObject(obj);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
                 var items = new List<ulong>();
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
@@ -736,7 +736,7 @@ internal static class Program {
     /// </summary>
     private static bool IsMerchantScreenActive(ClrHeap heap) {
         foreach (var obj in heap.EnumerateObjects()) {
-            var type = heap.GetObjectType((ulong)obj);
+            var type = heap.GetObjectType(obj);
             string tn = type?.Name ?? "";
             if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
                 continue;
@@ -745,7 +745,7 @@ internal static class Program {
                 f.IsObjectReference);
             if (field == null) continue;
             try {
-                var overlaysObj = field.ReadObject((ulong)obj);
+                var overlaysObj = field.ReadObject(obj);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
                 var items = new List<ulong>();
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
@@ -791,7 +791,7 @@ internal static class Program {
     private static List<string> TryReadRewardCardsFromOverlayStack(ClrHeap heap, HashSet<string> deckSet) {
         // Reward screens: NCardRewardSelectionScreen inside NOverlayStack._overlays
         foreach (var obj in heap.EnumerateObjects()) {
-            var type = heap.GetObjectType((ulong)obj);
+            var type = heap.GetObjectType(obj);
             string tn = type?.Name ?? "";
             if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase)) continue;
             var field = type?.Fields.FirstOrDefault(f =>
@@ -799,7 +799,7 @@ internal static class Program {
                 f.IsObjectReference);
             if (field == null) continue;
             try {
-                var overlaysObj = field.ReadObject((ulong)obj);
+                var overlaysObj = field.ReadObject(obj);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
                 var items = new List<ulong>();
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
