@@ -326,8 +326,7 @@ internal static class Program {
             try {
                 var overlaysObj = field.ReadObject(addr);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
-                var items = new List<ulong>();
-                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
+                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item)?.Name ?? "";
                     if (itemType.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase) ||
@@ -351,8 +350,7 @@ internal static class Program {
             try {
                 var overlaysObj = field.ReadObject(addr);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
-                var items = new List<ulong>();
-                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
+                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item)?.Name ?? "";
                     // Only the selection screen is read. When just an NRewardsScreen is present,
@@ -463,8 +461,7 @@ internal static class Program {
             try {
                 var arrayObj = field.ReadObject(runState);
                 if (!arrayObj.IsValid || arrayObj.IsNull) continue;
-                var items = new List<ulong>();
-                if (!TryEnumerateCollectionObjectRefs(heap, arrayObj.Address, out items)) continue;
+                if (!TryEnumerateCollectionObjectRefs(heap, arrayObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     if (item == 0) continue;
                     var itemType = heap.GetObjectType(item);
@@ -558,10 +555,7 @@ internal static class Program {
             var itemObj = array.GetObjectValue(i);
             if (!itemObj.IsValid || itemObj.IsNull) continue;
             var id = TryReadModelEntryString(heap, itemObj.Address);
-            string typeFallback = string.IsNullOrWhiteSpace(id)
-                ? FallbackTypeName(itemObj.Type?.Name)
-                : id;
-            results.Add(typeFallback);
+            results.Add(string.IsNullOrWhiteSpace(id) ? FallbackTypeName(itemObj.Type?.Name) : id);
         }
         return results;
     }
@@ -687,8 +681,7 @@ internal static class Program {
                 try {
                     var overlaysObj = field.ReadObject(obj);
                     if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
-                    var items = new List<ulong>();
-                    if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
+                    if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                     foreach (var item in items) {
                         var itemType = heap.GetObjectType(item);
                         results.Add(itemType?.Name ?? "unknown");
@@ -717,8 +710,7 @@ internal static class Program {
             try {
                 var overlaysObj = field.ReadObject(obj);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
-                var items = new List<ulong>();
-                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
+                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item);
                     string itn = itemType?.Name ?? "";
@@ -747,8 +739,7 @@ internal static class Program {
             try {
                 var overlaysObj = field.ReadObject(obj);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
-                var items = new List<ulong>();
-                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
+                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item);
                     string itn = itemType?.Name ?? "";
@@ -801,8 +792,7 @@ internal static class Program {
             try {
                 var overlaysObj = field.ReadObject(obj);
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
-                var items = new List<ulong>();
-                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out items)) continue;
+                if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item);
                     string itn = itemType?.Name ?? "";
