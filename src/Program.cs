@@ -25,7 +25,7 @@ internal static class Program {
     private static string LatestJson = JsonSerializer.Serialize(new { ok = false, error = "Starting up..." }, JsonOpts);
 
     public static int Main(string[] args) {
-        Console.WriteLine("Sts2LiveReader server starting on http://127.0.0.1:48722/");
+        Console.WriteLine($"Sts2LiveReader server starting on {ListenPrefix}");
 
         // Watch parent process; exit when it dies
         if (args.Length > 0 && int.TryParse(args[0], out int parentPid)) {
