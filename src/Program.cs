@@ -328,9 +328,9 @@ internal static class Program {
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
-                    var itemType = heap.GetObjectType(item)?.Name ?? "";
-                    if (itemType.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase) ||
-                        itemType.Contains("NRewardsScreen",             StringComparison.OrdinalIgnoreCase))
+                    var itemTypeName = heap.GetObjectType(item)?.Name ?? "";
+                    if (itemTypeName.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase) ||
+                        itemTypeName.Contains("NRewardsScreen",             StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             } catch { }
@@ -352,10 +352,10 @@ internal static class Program {
                 if (!overlaysObj.IsValid || overlaysObj.IsNull) continue;
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
-                    var itemType = heap.GetObjectType(item)?.Name ?? "";
+                    var itemTypeName = heap.GetObjectType(item)?.Name ?? "";
                     // Only the selection screen is read. When just an NRewardsScreen is present,
                     // rewardActive is true but this returns an empty list.
-                    if (!itemType.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!itemTypeName.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase)) continue;
                     // At most 12 ids come from the walk (ExtractCardIdsFromObject's default). They
                     // are filtered and deduplicated, and the first 5 in discovery order are kept.
                     var candidates = ExtractCardIdsFromObject(heap, item)
@@ -406,8 +406,8 @@ internal static class Program {
     private static List<ulong> FindAll(ClrHeap heap, string name, int maxResults = 32) {
         var results = new List<ulong>();
         foreach (var obj in heap.EnumerateObjects()) {
-            var n = heap.GetObjectType(obj)?.Name;
-            if (n != null && n.Contains(name, StringComparison.OrdinalIgnoreCase)) {
+            var typeName = heap.GetObjectType(obj)?.Name;
+            if (typeName != null && typeName.Contains(name, StringComparison.OrdinalIgnoreCase)) {
                 results.Add(obj);
                 if (results.Count >= maxResults) break;
             }
@@ -435,10 +435,10 @@ internal static class Program {
                 try {
                     var val = field.ReadObject(current);
                     if (!val.IsValid || val.IsNull) continue;
-                    ulong fa = val.Address;
-                    string tn = val.Type?.Name ?? "";
-                    if (tn.Contains("RunState", StringComparison.OrdinalIgnoreCase)) results.Add(fa);
-                    if (ShouldFollow(tn)) Walk(fa, currentDepth + 1);
+                    ulong fieldAddr = val.Address;
+                    string typeName = val.Type?.Name ?? "";
+                    if (typeName.Contains("RunState", StringComparison.OrdinalIgnoreCase)) results.Add(fieldAddr);
+                    if (ShouldFollow(typeName)) Walk(fieldAddr, currentDepth + 1);
                 } catch { }
             }
         }
@@ -671,8 +671,8 @@ internal static class Program {
 
             foreach (var obj in heap.EnumerateObjects()) {
                 var type = heap.GetObjectType(obj);
-                string tn = type?.Name ?? "";
-                if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
+                string typeName = type?.Name ?? "";
+                if (!typeName.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
                     continue;
                 var field = type?.Fields.FirstOrDefault(f =>
                     f.Name.Equals("_overlays", StringComparison.OrdinalIgnoreCase) &&
@@ -700,8 +700,8 @@ internal static class Program {
     private static bool IsRewardScreenActive(ClrHeap heap) {
         foreach (var obj in heap.EnumerateObjects()) {
             var type = heap.GetObjectType(obj);
-            string tn = type?.Name ?? "";
-            if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
+            string typeName = type?.Name ?? "";
+            if (!typeName.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
                 continue;
             var field = type?.Fields.FirstOrDefault(f =>
                 f.Name.Equals("_overlays", StringComparison.OrdinalIgnoreCase) &&
@@ -713,9 +713,9 @@ internal static class Program {
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item);
-                    string itn = itemType?.Name ?? "";
-                    if (itn.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase) ||
-                        itn.Contains("NRewardsScreen", StringComparison.OrdinalIgnoreCase))
+                    string itemTypeName = itemType?.Name ?? "";
+                    if (itemTypeName.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase) ||
+                        itemTypeName.Contains("NRewardsScreen", StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             } catch { }
@@ -729,8 +729,8 @@ internal static class Program {
     private static bool IsMerchantScreenActive(ClrHeap heap) {
         foreach (var obj in heap.EnumerateObjects()) {
             var type = heap.GetObjectType(obj);
-            string tn = type?.Name ?? "";
-            if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
+            string typeName = type?.Name ?? "";
+            if (!typeName.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase))
                 continue;
             var field = type?.Fields.FirstOrDefault(f =>
                 f.Name.Equals("_overlays", StringComparison.OrdinalIgnoreCase) &&
@@ -742,9 +742,9 @@ internal static class Program {
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item);
-                    string itn = itemType?.Name ?? "";
-                    if (itn.Contains("Merchant", StringComparison.OrdinalIgnoreCase) ||
-                        itn.Contains("Shop", StringComparison.OrdinalIgnoreCase))
+                    string itemTypeName = itemType?.Name ?? "";
+                    if (itemTypeName.Contains("Merchant", StringComparison.OrdinalIgnoreCase) ||
+                        itemTypeName.Contains("Shop", StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             } catch { }
@@ -783,8 +783,8 @@ internal static class Program {
         // Reward screens: NCardRewardSelectionScreen inside NOverlayStack._overlays
         foreach (var obj in heap.EnumerateObjects()) {
             var type = heap.GetObjectType(obj);
-            string tn = type?.Name ?? "";
-            if (!tn.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase)) continue;
+            string typeName = type?.Name ?? "";
+            if (!typeName.Contains("NOverlayStack", StringComparison.OrdinalIgnoreCase)) continue;
             var field = type?.Fields.FirstOrDefault(f =>
                 f.Name.Equals("_overlays", StringComparison.OrdinalIgnoreCase) &&
                 f.IsObjectReference);
@@ -795,8 +795,8 @@ internal static class Program {
                 if (!TryEnumerateCollectionObjectRefs(heap, overlaysObj.Address, out var items)) continue;
                 foreach (var item in items) {
                     var itemType = heap.GetObjectType(item);
-                    string itn = itemType?.Name ?? "";
-                    if (!itn.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase)) continue;
+                    string itemTypeName = itemType?.Name ?? "";
+                    if (!itemTypeName.Contains("NCardRewardSelectionScreen", StringComparison.OrdinalIgnoreCase)) continue;
                     var candidates = ExtractCardIdsFromObject(heap, item)
                         .Where(IsLikelyRewardCardId)
                         .Distinct(StringComparer.Ordinal)
@@ -925,13 +925,13 @@ internal static class Program {
 
                 var array = heap.GetObject(itemsRef.Address);
                 if (!array.IsArray) return false;
-                var ca = array.AsArray();
+                var itemsArray = array.AsArray();
                 // Reads up to the lesser of _size and the array length. For example, _size 3 with
                 // capacity 4 reads 3 slots, so stale slots past _size are not read. A _size of 0
                 // or an unreadable _size falls back to at most 32 slots.
-                int limit = count > 0 ? Math.Min(count, ca.Length) : Math.Min(ca.Length, 32);
+                int limit = count > 0 ? Math.Min(count, itemsArray.Length) : Math.Min(itemsArray.Length, 32);
                 for (int i = 0; i < limit; i++) {
-                    var item = ca.GetObjectValue(i);
+                    var item = itemsArray.GetObjectValue(i);
                     if (item.IsValid && !item.IsNull)
                         itemAddrs.Add(item.Address);
                 }
